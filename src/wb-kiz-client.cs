@@ -91,6 +91,11 @@ internal static class Program
         Console.WriteLine("[1/3] Сервер получает проданные КИЗ Wildberries...");
         Console.ResetColor();
         Dictionary<string, object> response = RequestExport(license, wbToken, chzToken, from, to);
+        WriteResult(license, from, to, response);
+    }
+
+    private static void WriteResult(LicenseInfo license, DateTime from, DateTime to, Dictionary<string, object> response)
+    {
         Dictionary<string, object> counts = AsDict(Get(response, "counts"));
         Console.WriteLine("Операций WB: " + IntValue(Get(counts, "operations")) + "; продаж без возврата: " + IntValue(Get(counts, "candidates")));
 
