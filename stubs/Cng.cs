@@ -50,8 +50,9 @@ namespace System.Security.Cryptography
             {
                 blob.Write(BitConverter.GetBytes(isPrivate ? PrivateMagic : PublicMagic), 0, 4);
                 blob.Write(BitConverter.GetBytes(32), 0, 4);
-                Write(blob, Public.Q.Normalize().AffineXCoord.ToBigInteger());
-                Write(blob, Public.Q.Normalize().AffineYCoord.ToBigInteger());
+                Org.BouncyCastle.Math.EC.ECPoint q = Public.Q.Normalize();
+                Write(blob, q.AffineXCoord.ToBigInteger());
+                Write(blob, q.AffineYCoord.ToBigInteger());
                 if (isPrivate) Write(blob, Private.D);
                 return blob.ToArray();
             }
