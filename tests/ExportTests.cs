@@ -21,7 +21,7 @@ public class ExportTests : IDisposable
         // Ключ клиента и состояние программы — в своей временной папке, а не в профиле того, кто запускает тесты.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(data, "share"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(data, "config"));
-        foreach (string file in Directory.GetFiles(Root).Where(f => Path.GetFileName(f).StartsWith("1_") || Path.GetFileName(f).StartsWith("2_") || Path.GetFileName(f).StartsWith("3_") || f.EndsWith("_TOKEN.txt")))
+        foreach (string file in new[] { "1_*", "2_*", "3_*", "*_TOKEN.txt" }.SelectMany(pattern => Directory.GetFiles(Root, pattern)))
             File.Delete(file);
     }
 
