@@ -575,7 +575,7 @@ internal static class Program
         }
     }
 
-    private static IEnumerable Values(object value) { IEnumerable e = value as IEnumerable; return e ?? new object[0]; }
+    private static IEnumerable Values(object value) { return value as IEnumerable ?? new object[0]; }
     private static string Csv(string value) { return "\"" + (value ?? string.Empty).Replace("\"", "\"\"") + "\""; }
     private static DateTime ReadDate(string prompt) { Console.Write(prompt); DateTime d; if (!DateTime.TryParseExact((Console.ReadLine() ?? string.Empty).Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out d)) throw new Exception("Неверный формат даты."); return d; }
     private static bool ValidInn(string value) { return value != null && (value.Length == 10 || value.Length == 12) && value.All(char.IsDigit); }
